@@ -46,17 +46,18 @@ namespace IStateBar {
                     case 4: wanted = new[] { "Malgun Gothic" }; break;
                     default: wanted = new[] { "Segoe UI Variable Text", "Segoe UI" }; break;
                 }
-                return First(wanted, FontFamily.GenericSansSerif.Name);
+                return First(wanted) ?? FontFamily.GenericSansSerif.Name;
             }
         }
 
         public static string MonoName {
-            get { return First(new[] { "Cascadia Mono", "Consolas" }, FontFamily.GenericMonospace.Name); }
+            get { return First(new[] { "Cascadia Mono", "Consolas" }) ?? FontFamily.GenericMonospace.Name; }
         }
 
-        private static string First(string[] families, string fallback) {
+        // The first installed family, or null; the fallback is only looked up when needed.
+        private static string First(string[] families) {
             foreach (string f in families) if (Installed(f)) return f;
-            return fallback;
+            return null;
         }
 
         public static Font Sans(float size, bool bold) {
@@ -69,7 +70,7 @@ namespace IStateBar {
 
         /// <summary>The \uE7xx glyphs: Windows 11's icon font, else Windows 10's.</summary>
         public static Font Icons(float size) {
-            return Make(First(new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" }, SansName), size, false);
+            return Make(First(new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" }) ?? SansName, size, false);
         }
 
         public static Font Of(string family, float size) {

@@ -24,8 +24,9 @@ namespace IStateBar {
         private bool picking;           // a colour dialog has the focus; that is no reason to close
 
         private PanelFrame.Surface fromPage, toPage;
+        private Palette pagePalette;    // the look the two pages were painted in
         private double pageStart, menuStart;
-        private Action pageFrame, menuFrame;
+        private readonly Action pageFrame, menuFrame;
 
         public DateTime HiddenAt { get; private set; }
 
@@ -44,6 +45,8 @@ namespace IStateBar {
             Text = "iStateBar";
             Size = new Size(1, 1);
             HiddenAt = DateTime.MinValue;
+            pageFrame = PageFrame;
+            menuFrame = MenuFrame;
         }
 
         protected override CreateParams CreateParams {
@@ -101,8 +104,8 @@ namespace IStateBar {
         private bool Moving { get { return fromPage != null; } }
 
         private void StopMotion() {
-            if (pageFrame != null) Frames.Stop(pageFrame);
-            if (menuFrame != null) Frames.Stop(menuFrame);
+            Frames.Stop(pageFrame);
+            Frames.Stop(menuFrame);
             fromPage = toPage = null;
             painter.MenuReveal = 1;
         }
@@ -150,15 +153,15 @@ namespace IStateBar {
         // Between the block page and the full page: both are painted once, then the frames
         // blend them while the height eases over.
         private void Animate(string focus) {
-            float s = Theme.Scale;
-            Palette pal = Palette.Create(Theme.TaskbarLight());
+            // The palette is kept for the frames, which would otherwise read the theme from the
+            // registry sixty times a second.
+            pagePalette = Palette.Create(Theme.TaskbarLight());
             painter.Hover = null;
             painter.Menu = null;
-            fromPage = PaintPage(pal, s);
+            fromPage = PaintPage(pagePalette, Theme.Scale);
             painter.Focus = focus;
-            toPage = PaintPage(pal, s);
+            toPage = PaintPage(pagePalette, Theme.Scale);
             pageStart = Frames.Now;
-            if (pageFrame == null) pageFrame = PageFrame;
             Frames.Start(pageFrame);
         }
 
@@ -169,7 +172,7 @@ namespace IStateBar {
             int height = (int)Math.Round(fromPage.Height + (toPage.Height - fromPage.Height) * eased);
             int w, h;
             frame = PanelFrame.Compose(toPage, fromPage, new Size(toPage.Width, height), Math.Min(1d, u / 0.6), true,
-                Palette.Create(Theme.TaskbarLight()), Theme.Scale, frame, out w, out h);
+                pagePalette, Theme.Scale, frame, out w, out h);
             Push(w, h);
             if (u < 1) return;
             Frames.Stop(pageFrame);
@@ -182,7 +185,6 @@ namespace IStateBar {
             painter.Menu = menu;
             painter.MenuReveal = 0;
             menuStart = Frames.Now;
-            if (menuFrame == null) menuFrame = MenuFrame;
             Frames.Start(menuFrame);
             Render();
         }
