@@ -19,10 +19,11 @@ namespace IStateBar {
         public static bool Floating;
         /// <summary>int.MinValue marks a floating position that was never set.</summary>
         public static int FloatX = int.MinValue, FloatY = int.MinValue;
-        public static int Thickness = 4;        // bar thickness in px, 2-8
-        public static int Density = 3;          // 1-5 sparse to dense, 6 continuous
+        // The appearance section's values start as Reset leaves them.
+        public static int Thickness;            // bar thickness in px, 2-8
+        public static int Density;              // 1-5 sparse to dense, 6 continuous
         public static int AccentIndex;          // index into Presets; -1 is CustomColor
-        public static Color CustomColor = Palette.Hex(0x3FA7FF);
+        public static Color CustomColor;
         public static bool ModAI = true, ModRam = true, ModVram, ModCpu = true, ModGpu, ModTemp, ModFan, ModDisk = true;
         public static bool OnlyRunning;
         public static bool ShowUsed;
@@ -47,6 +48,10 @@ namespace IStateBar {
 
         // Bar segments relative to the count a bar is drawn for, per density step.
         private static readonly double[] densityScale = { 0.5, 0.75, 1, 1.5, 2 };
+
+        static Settings() {
+            Reset();
+        }
 
         private static string FilePath {
             get { return Path.Combine(Log.Folder, "settings.ini"); }

@@ -47,8 +47,8 @@ namespace IStateBar.Tests {
             int changed = 0;
             store.Changed += delegate { changed++; };
             using (Form invoker = new Form()) {
-                invoker.CreateControl();
-                IntPtr h = invoker.Handle;
+                // BeginInvoke needs a window handle behind the invoker.
+                IntPtr handle = invoker.Handle;
                 store.Start(invoker);
                 Assert.True(Sandbox.Pump(() => store.LastRefresh.HasValue, 30));
             }
