@@ -214,15 +214,16 @@ namespace IStateBar
         {
             // An address without the top bit set is not in use.
             if ((addr & 0x80000000u) == 0) return null;
-            // Bits 28-30 give the address type. Types 2 to 4 select slot sizes 256, 1024 and 4096
-            // through BlockSizes[type - 1].
+            // Bits 28-30 give the address type. Type 0 is an external file, type 1 the rankings
+            // file, and types 2 to 4 select slot sizes 256, 1024 and 4096 through
+            // BlockSizes[type - 1].
             int type = (int)((addr >> 28) & 0x7);
 
-            if (type == 1)
+            if (type == 0)
             {
                 // An external file: the body, by file name, no offset.
                 string path = Path.Combine(dir, "f_" + (addr & 0x0FFFFFFF).ToString("x6"));
-                // For example, address 0x90000012 has type 1 and maps to f_000012. The read stops
+                // For example, address 0x80000012 has type 0 and maps to f_000012. The read stops
                 // at the stream size even if the file is longer.
                 return File.Exists(path) ? ReadShared(path, size) : null;
             }

@@ -48,7 +48,7 @@ namespace IStateBar.Tests {
                 BitConverter.GetBytes(head.Length).CopyTo(index, off + 40);
                 BitConverter.GetBytes(body.Length).CopyTo(index, off + 44);
                 BitConverter.GetBytes(0xA0000000u | (2u << 16) | (uint)i).CopyTo(index, off + 56);
-                BitConverter.GetBytes(0x90000000u | (uint)(i + 1)).CopyTo(index, off + 60);
+                BitConverter.GetBytes(0x80000000u | (uint)(i + 1)).CopyTo(index, off + 60);
                 key.CopyTo(index, off + 96);
             }
             File.WriteAllBytes(Path.Combine(CacheDir, "data_1"), index);
