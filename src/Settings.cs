@@ -146,7 +146,11 @@ namespace IStateBar {
                 return;
             }
             switch (key) {
-                case "language": Language = Int(value); break;
+                case "language":
+                    // One this build doesn't have follows the system, as -1 does.
+                    Language = Int(value);
+                    if (Language < 0 || Language >= L.Names.Length) Language = -1;
+                    break;
                 case "font.ui": FontUi = value; break;
                 case "font.num": FontNum = value; break;
                 case "style": Style = Clamp(Int(value), 0, StyleNames.Length - 1); break;

@@ -64,13 +64,14 @@ namespace IStateBar.Tests {
             Assert.True(Settings.OrderIndex("ram") < Settings.OrderIndex("disk"));
             Assert.NotEqual(int.MaxValue, Settings.OrderIndex("disk"));
 
-            File.WriteAllText(Path.Combine(Log.Folder, "settings.ini"), "thickness=wide\r\ndensity=99\r\nstyle=1\r\nnonsense\r\n");
+            File.WriteAllText(Path.Combine(Log.Folder, "settings.ini"), "thickness=wide\r\ndensity=99\r\nstyle=1\r\nlanguage=9\r\nnonsense\r\n");
             Settings.Reset();
             Settings.Load();
             Assert.Equal(4, Settings.Thickness);
             Assert.Equal(6, Settings.Density);
             Assert.Equal(1, Settings.Segments(10));
             Assert.Equal(1, Settings.Style);
+            Assert.Equal(-1, Settings.Language);
             Settings.Reset();
             Settings.Density = 1;
             Assert.Equal(5, Settings.Segments(10));
