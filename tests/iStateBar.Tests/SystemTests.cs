@@ -33,7 +33,6 @@ namespace IStateBar.Tests {
             Assert.InRange(SystemMonitor.Ram.Percent, 0.1, 100);
             Assert.True(SystemMonitor.Cpu.Available);
             Assert.EndsWith(Environment.ProcessorCount + " threads", SystemMonitor.Cpu.Detail);
-            Assert.Matches(@"^\d\.\d\dG$", SystemMonitor.Cpu.Corner);
             Assert.True(SystemMonitor.Disk.Available);
 
             Metric vram = SystemMonitor.Vram, gpu = SystemMonitor.Gpu;

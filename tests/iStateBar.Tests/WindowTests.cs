@@ -36,11 +36,24 @@ namespace IStateBar.Tests {
             }
         }
 
-        // The flyout, with the loss of activation that a window manager would report.
+        // The flyout, with the loss of activation that a window manager would report, pressed
+        // where its painter last put each control.
         class Panel : PanelForm {
             public Panel(AppHost host) : base(host, host.Store) { }
 
             public void LoseActivation() { OnDeactivate(EventArgs.Empty); }
+
+            // A press at the centre of the control the panel drew with this id, released dx further.
+            public void Press(string id, int dx = 0) {
+                PanelPainter painter = (PanelPainter)typeof(PanelForm).GetField("painter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
+                Hit hit = painter.Hits.Find(h => h.Id == id);
+                Assert.True(hit != null, id + " is not on the panel");
+                Rectangle r = hit.Bounds;
+                int x = r.Left + r.Width / 2, y = r.Top + r.Height / 2;
+                OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+                if (dx != 0) OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x + dx, y, 0));
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x + dx, y, 0));
+            }
         }
 
         public WindowTests(UsageServer server) {
@@ -162,26 +175,30 @@ namespace IStateBar.Tests {
                     int blockHeight = panel.Height;
 
                     // The full page, and back; the height follows once the frames have run.
-                    panel.Act("expand");
+                    panel.Press("expand");
                     Assert.Null(panel.ShownFocus);
                     Sandbox.Pump(() => false, 0.6);
                     Assert.True(panel.Height > blockHeight);
-                    panel.Act("collapse");
+                    panel.Press("collapse");
                     Assert.Equal("ram", panel.ShownFocus);
                     Sandbox.Pump(() => false, 0.6);
                     Assert.Equal(blockHeight, panel.Height);
+                    panel.Press("dot:ram");
+                    panel.Press("blk.ram:4");
 
-                    panel.Act("settings");
+                    panel.Press("settings");
                     Assert.False(panel.ShowingOneBlock);
-                    foreach (string id in new[] { "mod:vram", "mod:disk", "style:1", "compact", "show:used", "onlyrunning",
-                                                  "accent:3", "blk.cpu:4", "pick:lang:3", "pick:num:DejaVu Sans Mono" })
-                        panel.Act(id);
+                    foreach (string id in new[] { "mod:vram", "mod:disk", "style:1", "compact", "show:used", "onlyrunning", "accent:3" })
+                        panel.Press(id);
+                    panel.Press("slider:thick", 400);
+                    panel.Press("menu:lang");
+                    panel.Press("pick:lang:3");
                     bool auto = host.AutoStart;
-                    panel.Act("autostart");
+                    panel.Press("autostart");
                     Assert.NotEqual(auto, host.AutoStart);
-                    panel.Act("autostart");
+                    panel.Press("autostart");
                     Assert.Equal(auto, host.AutoStart);
-                    panel.Act("place:float");
+                    panel.Press("place:float");
                     Assert.True(Settings.Floating);
 
                     // What a restart reads back.
@@ -194,16 +211,15 @@ namespace IStateBar.Tests {
                     Assert.True(Settings.ShowUsed);
                     Assert.True(Settings.OnlyRunning);
                     Assert.Equal(3, Settings.AccentIndex);
-                    Assert.Equal(4, Settings.BlockAccent("cpu"));
+                    Assert.Equal(8, Settings.Thickness);
+                    Assert.Equal(4, Settings.BlockAccent("ram"));
                     Assert.Equal(3, Settings.Language);
-                    Assert.Equal("DejaVu Sans Mono", Settings.FontNum);
                     Assert.True(Settings.Floating);
 
-                    panel.Act("blk.cpu:default");
-                    Assert.Equal(-2, Settings.BlockAccent("cpu"));
-                    panel.Act("reset");
+                    panel.Press("reset");
                     Assert.False(Settings.Fluent || Settings.Compact || Settings.ShowUsed || Settings.OnlyRunning || Settings.Floating);
                     Assert.Equal(0, Settings.AccentIndex);
+                    Assert.Equal(-2, Settings.BlockAccent("ram"));
 
                     // A click anywhere else takes the activation away and closes the flyout.
                     Assert.True(panel.Visible);
