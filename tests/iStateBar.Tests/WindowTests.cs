@@ -216,10 +216,15 @@ namespace IStateBar.Tests {
                     Assert.Equal(3, Settings.Language);
                     Assert.True(Settings.Floating);
 
+                    // Back on the block page, its colour returns to the default.
+                    panel.Press("settings");
+                    panel.Press("dot:ram");
+                    panel.Press("blk.ram:default");
+                    Assert.Equal(-2, Settings.BlockAccent("ram"));
+                    panel.Press("settings");
                     panel.Press("reset");
                     Assert.False(Settings.Fluent || Settings.Compact || Settings.ShowUsed || Settings.OnlyRunning || Settings.Floating);
                     Assert.Equal(0, Settings.AccentIndex);
-                    Assert.Equal(-2, Settings.BlockAccent("ram"));
 
                     // A click anywhere else takes the activation away and closes the flyout.
                     Assert.True(panel.Visible);
