@@ -224,6 +224,7 @@ namespace IStateBar
             }
 
             g.Clip = was;
+            was.Dispose();
         }
 
         // --- primitives ---------------------------------------------------
@@ -493,6 +494,7 @@ namespace IStateBar
                 g.SetClip(new Rectangle(box.Left, box.Top, box.Width - R(22 * s), box.Height));
                 Draw.Text(g, value, Fonts.Sans(11f * s, false), pal.Text, box.Left + 8*s, cy, 0);
                 g.Clip = was;
+                was.Dispose();
                 Draw.Text(g, "\uE70D", Fonts.Icons(9f * s), pal.Dim, box.Right - 8*s, cy, 1);
             }
             return y + 30;
