@@ -87,9 +87,8 @@ namespace IStateBar
                 // nothing, because SystemSection returns y unchanged for an empty list. This path
                 // ignores Settings.ModAI.
                 foreach (ProviderSnapshot p in Store.All) if (p.Id == Focus) y = Provider(p, y);
-                float top = y;
                 List<Metric> visible = SystemMonitor.Enabled();
-                y = SystemSection(top, visible.Where(m => m.Id == Focus).ToList());
+                y = SystemSection(y, visible.Where(m => m.Id == Focus).ToList());
                 y = Toggle("expand", L.T("展开"), "\uE70D", y);
             }
             else
@@ -220,7 +219,7 @@ namespace IStateBar
                 Font font = row.Family != null ? Fonts.Of(row.Family, 13f * s) : Fonts.Sans(12f * s, false);
                 Draw.Text(g, row.Text, font, pal.Text, r.Left + 12 * s, cy, 0);
                 if (row.Family != null)
-                    Draw.Text(g, Sample, Fonts.Of(row.Family, Pad * s), pal.Dim, r.Right - 10 * s, cy, 1);
+                    Draw.Text(g, Sample, Fonts.Of(row.Family, 14f * s), pal.Dim, r.Right - 10 * s, cy, 1);
             }
 
             g.Clip = was;
@@ -273,11 +272,11 @@ namespace IStateBar
             if (Hover == hot || EditingColor == id)
             {
                 RectangleF ring = RectangleF.Inflate(it, R(3 * s), R(3 * s));
-                Color ringer = EditingColor == id ? pal.Text : pal.Dim;
+                Color ringColor = EditingColor == id ? pal.Text : pal.Dim;
                 if (Settings.Fluent)
-                    Draw.RoundFrame(g, ringer, ring, 4 * s, Math.Max(1, R(1.5f * s)));
+                    Draw.RoundFrame(g, ringColor, ring, 4 * s, Math.Max(1, R(1.5f * s)));
                 else
-                    using (Pen p = new Pen(ringer, Math.Max(1, R(1.5f * s))))
+                    using (Pen p = new Pen(ringColor, Math.Max(1, R(1.5f * s))))
                         g.DrawRectangle(p, ring.X, ring.Y, ring.Width - 1, ring.Height - 1);
             }
             Draw.Box(g, color, it, 2.5f * s);
@@ -302,8 +301,8 @@ namespace IStateBar
             float h = 44;
             if (paint)
             {
-                Draw.Box(g, pal.Accent, Rect(Pad, h / 2 - 7, 3, Pad), 1.5f * s);
-                Draw.Text(g, "iStateBar", Fonts.Sans(Pad * s, true), pal.Text, X(25), Y(h / 2), 0);
+                Draw.Box(g, pal.Accent, Rect(Pad, h / 2 - 7, 3, 14), 1.5f * s);
+                Draw.Text(g, "iStateBar", Fonts.Sans(14f * s, true), pal.Text, X(25), Y(h / 2), 0);
                 string status = Store.Busy ? L.T("刷新中…")
                     : Store.LastRefresh.HasValue ? L.F("更新于 {0}", Store.LastRefresh.Value.ToString("HH:mm:ss"))
                     : "";
@@ -664,7 +663,7 @@ namespace IStateBar
         {
             // The result is always opaque, whatever alpha the inputs had. An amount outside 0–1
             // can push a channel past 0–255, which Color.FromArgb rejects.
-            return System.Drawing.Color.FromArgb(255,
+            return Color.FromArgb(255,
                 (int)(a.R + (b.R - a.R) * amount),
                 (int)(a.G + (b.G - a.G) * amount),
                 (int)(a.B + (b.B - a.B) * amount));
@@ -802,7 +801,7 @@ namespace IStateBar
             if (paint)
             {
                 if (Hover == id || active) HoverFill(box);
-                Draw.Text(g, icon, Fonts.Icons(Pad * s), active ? pal.Accent : pal.Dim,
+                Draw.Text(g, icon, Fonts.Icons(14f * s), active ? pal.Accent : pal.Dim,
                     box.Left + box.Width / 2f, box.Top + box.Height / 2f, 2);
             }
             return right - h;
