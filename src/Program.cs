@@ -288,7 +288,7 @@ namespace IStateBar {
           // second draws onto a bitmap of that height.
           using (var probe = new Bitmap(1, 1))
           using (var g = Graphics.FromImage(probe)) height = painter.Compose(g, pal, s, false);
-          using (var bmp = new Bitmap((int)Math.Round(330 * s), height))
+          using (var bmp = new Bitmap((int)Math.Round(PanelPainter.Width * s), height))
           using (var g = Graphics.FromImage(bmp)) {
             painter.Compose(g, pal, s, true);
             bmp.Save(System.IO.Path.Combine(folder, "panel-" + themeName + (settings ? "-settings" : "") + ".png"),
@@ -302,7 +302,7 @@ namespace IStateBar {
           int h;
           using (var probe = new Bitmap(1, 1))
           using (var g = Graphics.FromImage(probe)) h = pp.Compose(g, pal, s, false);
-          using (var bmp = new Bitmap((int)Math.Round(330 * s), h))
+          using (var bmp = new Bitmap((int)Math.Round(PanelPainter.Width * s), h))
           using (var g = Graphics.FromImage(bmp)) {
             pp.Compose(g, pal, s, true);
             bmp.Save(System.IO.Path.Combine(folder, "panel-" + themeName + "-focus-" + focus + ".png"), System.Drawing.Imaging.ImageFormat.Png);
@@ -315,16 +315,16 @@ namespace IStateBar {
           var framePainter = new PanelPainter { Store = store, AutoStart = true, Focus = focus, Origin = "ram", Framed = false };
           int ch;
           using (var probe = new Bitmap(1, 1)) using (var g = Graphics.FromImage(probe)) ch = framePainter.Compose(g, pal, s, false);
-          using (var bmp = new Bitmap((int)Math.Round(330 * s), ch, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+          using (var bmp = new Bitmap((int)Math.Round(PanelPainter.Width * s), ch, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
           using (var g = Graphics.FromImage(bmp)) { framePainter.Compose(g, pal, s, true); return PanelFrame.Surface.Of(bmp); }
         };
         var sys = grab("ram");
         var usage = grab(null);
-        int[] timingBase = null;
+        int[] pixels = null;
         var t = System.Diagnostics.Stopwatch.StartNew();
         for (int i = 0; i < 20; i++)
-          timingBase = PanelFrame.Compose(usage, sys,
-            new Size(usage.Width, (sys.Height + usage.Height) / 2), 0.5, true, pal, s, timingBase, out int _, out int _);
+          pixels = PanelFrame.Compose(usage, sys,
+            new Size(usage.Width, (sys.Height + usage.Height) / 2), 0.5, true, pal, s, pixels, out int _, out int _);
         // The file is appended to, so every theme adds one line and repeated runs accumulate.
         System.IO.File.AppendAllText(System.IO.Path.Combine(folder, "motion-timing.txt"),
           themeName + ": " + (t.Elapsed.TotalMilliseconds / 20).ToString("0.0") + " ms per frame\r\n");
@@ -338,8 +338,8 @@ namespace IStateBar {
           // The fade completes at u = 0.6. At u = 0.35 it is about 0.58.
           double fade = Math.Min(1d, u / 0.6);
           int w, h2;
-          timingBase = PanelFrame.Compose(usage, sys, new Size(usage.Width, ch), fade, true, pal, s, timingBase, out w, out h2);
-          using (var frame = PanelFrame.ToBitmap(timingBase, w, h2))
+          pixels = PanelFrame.Compose(usage, sys, new Size(usage.Width, ch), fade, true, pal, s, pixels, out w, out h2);
+          using (var frame = PanelFrame.ToBitmap(pixels, w, h2))
           using (var canvas = new Bitmap(w, h2))
           using (var g = Graphics.FromImage(canvas)) {
             g.Clear(light ? Palette.Hex(0xEEF1F5) : Palette.Hex(0x1F1F1F));
@@ -364,7 +364,7 @@ namespace IStateBar {
             int h;
             using (var probe = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(probe)) h = painter.Compose(g, pal, s, false);
-            using (var bmp = new Bitmap((int)Math.Round(330 * s), h))
+            using (var bmp = new Bitmap((int)Math.Round(PanelPainter.Width * s), h))
             using (var g = Graphics.FromImage(bmp)) {
               painter.Compose(g, pal, s, true);
               bmp.Save(System.IO.Path.Combine(folder, "lang-" + lang + (settings ? "-settings" : "") + ".png"), System.Drawing.Imaging.ImageFormat.Png);
