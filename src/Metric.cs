@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace IStateBar {
     // Derived views over the raw sample.
     internal class Metric {
@@ -8,7 +6,7 @@ namespace IStateBar {
         public double Percent;     // 0-100
         public string Value;       // short readout
         public string Corner, Headline, Detail;
-        public bool HasSub;        // two stacked meters under one header (CPU)
+        public bool HasSub;        // two stacked meters under one header (VRAM)
         public string RowLabel, SubLabel, SubValue, SubHeadline;
         public double SubPercent;
         public bool SubAvailable;

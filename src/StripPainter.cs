@@ -130,7 +130,7 @@ namespace IStateBar {
             else Block(g, r, (ProviderSnapshot)item, pal, s);
         }
 
-        // CPU: two stacked meters under one header.
+        // VRAM: two stacked meters under one header.
         private static void DualBlock(Graphics g, Rectangle r, Metric m, Palette pal, float s) {
             Chrome(g, r, pal.AccentOf(m.Id), pal, s);
             float x0 = r.Left + PadL * s, x1 = r.Right - PadR * s;
@@ -147,7 +147,7 @@ namespace IStateBar {
             DualRow(g, m.SubLabel, live ? m.SubValue : "--", live ? m.SubPercent : 0, pal.AccentOf(m.Id), live ? pal.Text : pal.Faint, x0, x1, row3, pal, s);
         }
 
-        private static void DualRow(Graphics g, string label, string value, double percent, Color bar, Color valueColor, float x0, float x1, float cy, Palette pal, float s) {
+        private static void DualRow(Graphics g, string label, string value, double percent, Color barColor, Color valueColor, float x0, float x1, float cy, Palette pal, float s) {
             // The label column is at least 25 units wide, so short labels leave both bars starting
             // at the same x.
             float lx = Math.Max(25f * s, Draw.Text(g, label, Fonts.Mono(11f * s, false), pal.Dim, x0, cy) + 4f * s);
@@ -155,9 +155,9 @@ namespace IStateBar {
             float h = Math.Max(1f, (float)Math.Round(Settings.Thickness * s));
             // The last 36 units are kept for the value, which is right-aligned at x1.
             float bw = x1 - 36f * s - (x0 + lx);
-            RectangleF bar2 = new RectangleF(x0 + lx, cy - h / 2f, bw, h);
-            Draw.Segments(g, bar2, Settings.Segments(10), Math.Max(1f, (float)Math.Round(1.5f * s)),
-                percent, bar, pal.Track);
+            RectangleF bar = new RectangleF(x0 + lx, cy - h / 2f, bw, h);
+            Draw.Segments(g, bar, Settings.Segments(10), Math.Max(1f, (float)Math.Round(1.5f * s)),
+                percent, barColor, pal.Track);
             Draw.Text(g, value, Fonts.Mono(11f * s, true), valueColor, x1, cy, 1);
         }
 
