@@ -79,7 +79,7 @@ namespace IStateBar {
         private string dragId;      // block id being dragged
         private float grabOffset;   // units: where inside the block it was grabbed
         private float dragLeft;     // units: the dragged block's own left edge
-        private Point pressAt, pressScreen, moveOrigin;
+        private Point pressScreen, moveOrigin;
 
         // Block ids in final left-to-right order, the dragging one already in its slot.
         private List<string> dragOrder;
@@ -88,7 +88,6 @@ namespace IStateBar {
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
             pressed = true; dragStarted = false;
-            pressAt = e.Location;
             pressScreen = Cursor.Position;
             float s = Theme.Scale;
             // Only a floating strip has a grip, and a press inside the Lead area moves the whole
@@ -233,7 +232,7 @@ namespace IStateBar {
             float eased = (float)(1 - Math.Exp(-dt / 0.07));
             glideAt = now;
             var slots = StripPainter.Slots(items);
-            bool still = false;
+            bool travelling = false;
             for (int n = 0; n < items.Count; n++) {
                 string id = StripPainter.IdOf(items[n]);
                 float target = slots[n].Key, at;
@@ -241,14 +240,14 @@ namespace IStateBar {
                 else {
                     at += (target - at) * eased;
                     // Blocks within 0.3 units of their target snap to it so the glide ends.
-                    if (Math.Abs(target - at) < 0.3f) at = target; else still = true;
+                    if (Math.Abs(target - at) < 0.3f) at = target; else travelling = true;
                 }
                 shownLeft[id] = at;
             }
-            gliding = still;
+            gliding = travelling;
             // A single delegate instance is kept, so Start and Stop always refer to the same one.
             if (glideFrame == null) glideFrame = RenderNow;
-            if (still) Frames.Start(glideFrame); else Frames.Stop(glideFrame);
+            if (travelling) Frames.Start(glideFrame); else Frames.Stop(glideFrame);
             return shownLeft;
         }
         private int glideWidth;
