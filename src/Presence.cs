@@ -59,23 +59,23 @@ namespace IStateBar {
                     }
                     return false;
                 };
-                bool c = false, x = false;
+                bool claudeOpen = false, codexOpen = false;
                 foreach (Native.ProcessEntry entry in table.Values) {
                     // A desktop claude.exe counts only if it owns a window. Any other claude.exe
                     // counts unless it was launched under the desktop app.
-                    if (entry.Exe == "claude.exe" && !c) {
-                        if (isClaudeDesktop(entry)) c = windowed.Contains(entry.Pid);
-                        else c = !descendsFrom(entry, isClaudeDesktop);
-                    } else if (entry.Exe == "chatgpt.exe" && !x) {
+                    if (entry.Exe == "claude.exe" && !claudeOpen) {
+                        if (isClaudeDesktop(entry)) claudeOpen = windowed.Contains(entry.Pid);
+                        else claudeOpen = !descendsFrom(entry, isClaudeDesktop);
+                    } else if (entry.Exe == "chatgpt.exe" && !codexOpen) {
                         // chatgpt.exe counts only from a Codex path and with a window.
-                        if (isCodexDesktop(entry) && windowed.Contains(entry.Pid)) x = true;
-                    } else if (entry.Exe == "codex.exe" && !x) {
-                        x = !descendsFrom(entry, isCodexDesktop);
+                        if (isCodexDesktop(entry) && windowed.Contains(entry.Pid)) codexOpen = true;
+                    } else if (entry.Exe == "codex.exe" && !codexOpen) {
+                        codexOpen = !descendsFrom(entry, isCodexDesktop);
                     }
                 }
                 // Assigned only after a full pass, so a failed scan keeps the previous flags.
-                claude = c;
-                codex = x;
+                claude = claudeOpen;
+                codex = codexOpen;
             } catch (Exception e) { Log.Write("presence", e); }
         }
     }
