@@ -47,7 +47,7 @@ namespace IStateBar
         [DllImport("kernel32.dll")]
         private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX status);
 
-        private static string cpuTopology
+        private static string CpuThreads
         {
             // The logical processor count, since Environment.ProcessorCount counts threads rather
             // than cores.
@@ -303,7 +303,7 @@ namespace IStateBar
 
             Cpu.Corner = ghz != null ? ghz + "G" : "";
             Cpu.Headline = Cpu.Percent.ToString("0") + "%";
-            Cpu.Detail = (ghz != null ? ghz + " GHz · " : "") + cpuTopology;
+            Cpu.Detail = (ghz != null ? ghz + " GHz · " : "") + CpuThreads;
         }
 
         // Load of the busiest engine type on the busiest adapter, with that
