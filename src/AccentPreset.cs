@@ -8,7 +8,7 @@ namespace IStateBar
     /// </summary>
     internal class AccentPreset
     {
-        public String Name;
+        public string Name;
         public Color Dark, Light;
 
         public AccentPreset(string name, int dark, int light)

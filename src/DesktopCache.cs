@@ -115,21 +115,21 @@ namespace IStateBar
 
         // The key, for anything that plausibly is one. The deeper validation -- the URL shape, the
         // response header, the body decoding -- stays with the callers.
-        private static string Key(byte[] block, int off)
+        private static string Key(byte[] index, int off)
         {
-            int length = BitConverter.ToInt32(block, off + 32);
+            int length = BitConverter.ToInt32(index, off + 32);
             // The key starts at byte 96, may be at most 928 bytes long, and must end inside the
             // loaded index.
-            if (length <= 0 || length > 1024 - 96 || off + 96 + length > block.Length) return null;
-            if (block[off + 96] != '1' && block[off + 96] != 'h') return null;
+            if (length <= 0 || length > 1024 - 96 || off + 96 + length > index.Length) return null;
+            if (index[off + 96] != '1' && index[off + 96] != 'h') return null;
             for (int c = 0; c < length; c++)
             {
-                byte ch = block[off + 96 + c];
+                byte ch = index[off + 96 + c];
                 // Only printable ASCII is accepted, so the ASCII conversion below never has to
                 // replace a byte.
                 if (ch < 32 || ch > 126) return null;
             }
-            return Encoding.ASCII.GetString(block, off + 96, length);
+            return Encoding.ASCII.GetString(index, off + 96, length);
         }
 
         // The organization uuid the key says this entry belongs to, or null when the key is some
@@ -150,17 +150,17 @@ namespace IStateBar
             return parts.Length == 2 && parts[0].Length > 0 && parts[1] == "usage" ? parts[0] : null;
         }
 
-        private static Reading Entry(string dir, byte[] entries, int off, string key, Func<int, byte[]> block)
+        private static Reading Entry(string dir, byte[] index, int off, string key, Func<int, byte[]> block)
         {
-            int dataSize = BitConverter.ToInt32(entries, off + 40);
-            int bodySize = BitConverter.ToInt32(entries, off + 44);
-            uint dataAddr = BitConverter.ToUInt32(entries, off + 56);
-            uint bodyAddr = BitConverter.ToUInt32(entries, off + 60);
+            int headerSize = BitConverter.ToInt32(index, off + 40);
+            int bodySize = BitConverter.ToInt32(index, off + 44);
+            uint headerAddr = BitConverter.ToUInt32(index, off + 56);
+            uint bodyAddr = BitConverter.ToUInt32(index, off + 60);
             // Both sizes are checked to be within 1..MaxBody before any buffer is allocated from
             // them.
-            if (bodySize <= 0 || bodySize > MaxBody || dataSize <= 0 || dataSize > MaxBody) return null;
+            if (bodySize <= 0 || bodySize > MaxBody || headerSize <= 0 || headerSize > MaxBody) return null;
 
-            byte[] hdr = Stream(dir, dataAddr, dataSize, block);
+            byte[] hdr = Stream(dir, headerAddr, headerSize, block);
             byte[] body = Stream(dir, bodyAddr, bodySize, block);
             if (hdr == null || body == null) return null;
 
@@ -185,11 +185,11 @@ namespace IStateBar
             return new Reading { Json = parsed, CapturedAt = when.ToLocalTime(), Organization = UsageOrganization(key) };
         }
 
-        private static string Header(string block, string name)
+        private static string Header(string headers, string name)
         {
             // Header lines are NUL-separated and names match case-insensitively. The value keeps
             // any leading space, which the caller trims.
-            foreach (string line in block.Split('\0'))
+            foreach (string line in headers.Split('\0'))
                 if (line.Length > name.Length && line[name.Length] == ':' &&
                     string.Compare(line, 0, name, 0, name.Length, StringComparison.OrdinalIgnoreCase) == 0)
                     return line.Substring(name.Length + 1);
@@ -252,7 +252,7 @@ namespace IStateBar
             {
                 // No more than max bytes are reserved. If the file turns out shorter while it is
                 // being written, the buffer is trimmed to what was read.
-                int n = (int)Math.Min(s.Length, (long)max);
+                int n = (int)Math.Min(s.Length, max);
                 byte[] b = new byte[n];
                 int at = 0;
                 while (at < n)
