@@ -201,8 +201,7 @@ namespace IStateBar {
             if (resetAt != null) w.ResetsAt = FromUnix(resetAt.Value).ToLocalTime();
             else if (after != null) w.ResetsAt = DateTime.Now.AddSeconds(after.Value);
 
-            double? span = Json.Num(window, "limit_window_seconds");
-            double seconds = span ?? 0;
+            double seconds = Json.Num(window, "limit_window_seconds") ?? 0;
             // A window of six days or more, or one with no declared length
             // in the secondary slot, is the weekly one.
             if (seconds >= 518400 || (seconds <= 0 && secondary)) {
